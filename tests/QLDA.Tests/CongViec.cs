@@ -38,7 +38,6 @@ public class CongViec : IDisposable
     {
         f.Controls.OfType<WebView2>().Single().Controls.OfType<Button>().Single(b => b.Text == chu).PerformClick();
     }
-    static Panel Bao(Form f) { return f.Controls.OfType<Panel>().Single(p => !(p is WebView2)); }
 
     [Fact]
     public void KhoiDong_GuiYeuCauVaTaoThuMucDuLieu()
@@ -110,7 +109,7 @@ public class CongViec : IDisposable
     public void ThongBao_MatMayChuRoiThuLai()
     {
         var f = Mo();
-        var bao = Bao(f);
+        var bao = f.Controls.OfType<Panel>().Single(p => !(p is WebView2));
         Assert.True(MayThu.Cho(() => bao.Visible));
         Assert.StartsWith("Chưa nối được máy chủ QLDA", bao.Controls.OfType<Label>().Single().Text);
         may.Trang["/"] = "<title>A</title>";
