@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -10,17 +12,17 @@ using Microsoft.Web.WebView2.WinForms;
 static class UngDung
 {
     static public Uri Goc = new Uri("https://may-chu.example/");
-    static public string ThuMuc = System.IO.Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "QLDA");
+    static public string ThuMuc = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QLDA");
     public const string PhienBan = "1.0.0";
     static public CoreWebView2Environment MoiTruong;
     static public int TinHienLen;
 
-    [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     static extern int RegisterWindowMessage(string ten);
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    [DllImport("user32.dll")]
     static extern bool PostMessage(IntPtr h, int tin, IntPtr w, IntPtr l);
-    [System.Runtime.InteropServices.DllImport("shell32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     static extern int SetCurrentProcessExplicitAppUserModelID(string id);
     [STAThread]
     static void Main(string[] thamSo)
@@ -31,7 +33,7 @@ static class UngDung
                 && h.Scheme == Uri.UriSchemeHttp && h.Host == "localhost")
             {
                 Goc = h;
-                ThuMuc = System.IO.Path.Combine(ThuMuc, "thu");
+                ThuMuc = Path.Combine(ThuMuc, "thu");
             }
         // AppUserModelID để thông báo và taskbar nhận đúng tên ứng dụng.
         SetCurrentProcessExplicitAppUserModelID("PeldaNor.QLDA");
@@ -77,7 +79,7 @@ class CuaSo : Form
     readonly System.Windows.Forms.Timer henThu = new System.Windows.Forms.Timer();
     readonly CoreWebView2Deferral choMo;
     readonly CoreWebView2NewWindowRequestedEventArgs yeuCau;
-    readonly string tepViTri = System.IO.Path.Combine(UngDung.ThuMuc, "cua-so.txt");
+    readonly string tepViTri = Path.Combine(UngDung.ThuMuc, "cua-so.txt");
 
     public CuaSo(CoreWebView2NewWindowRequestedEventArgs e)
     {
@@ -117,7 +119,7 @@ class CuaSo : Form
         FormClosing += (s, a) => { if (yeuCau == null) GhiViTri(); };
     }
 
-    async System.Threading.Tasks.Task KhoiDong()
+    async Task KhoiDong()
     {
         try
         {
@@ -125,8 +127,8 @@ class CuaSo : Form
             {
                 var tham_so = new CoreWebView2EnvironmentOptions(null, null, null, false);
                 tham_so.Language = "vi-VN";
-                var thuMucDuLieu = System.IO.Path.Combine(UngDung.ThuMuc, "du-lieu");
-                System.IO.Directory.CreateDirectory(thuMucDuLieu);
+                var thuMucDuLieu = Path.Combine(UngDung.ThuMuc, "du-lieu");
+                Directory.CreateDirectory(thuMucDuLieu);
                 UngDung.MoiTruong = await CoreWebView2Environment.CreateAsync(null,
                     thuMucDuLieu, tham_so);
             }
@@ -265,7 +267,7 @@ class CuaSo : Form
     {
         try
         {
-            var chu = System.IO.File.ReadAllText(tepViTri).Split(',');
+            var chu = File.ReadAllText(tepViTri).Split(',');
             var khung = new Rectangle(int.Parse(chu[0]), int.Parse(chu[1]), int.Parse(chu[2]), int.Parse(chu[3]));
             bool nam_tren_man = false;
             foreach (var man in Screen.AllScreens) if (man.WorkingArea.IntersectsWith(khung)) nam_tren_man = true;
@@ -283,8 +285,8 @@ class CuaSo : Form
         try
         {
             var khung = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
-            System.IO.Directory.CreateDirectory(UngDung.ThuMuc);
-            System.IO.File.WriteAllText(tepViTri,
+            Directory.CreateDirectory(UngDung.ThuMuc);
+            File.WriteAllText(tepViTri,
                 string.Join(",", khung.X, khung.Y, khung.Width, khung.Height, WindowState == FormWindowState.Maximized ? 1 : 0));
         }
         catch (Exception) { }
