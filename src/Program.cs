@@ -189,8 +189,8 @@ class CuaSo : Form
         };
         wv.NewWindowRequested += (s, e) =>
         {
-            bool hop_le = Uri.TryCreate(e.Uri, UriKind.Absolute, out var u);
-            if (hop_le && (u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeHttps))
+            bool hopLe = Uri.TryCreate(e.Uri, UriKind.Absolute, out var u);
+            if (hopLe && (u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeHttps))
             {
                 if (!UngDung.CuaMay(u))
                 {
@@ -199,7 +199,7 @@ class CuaSo : Form
                     return;
                 }
             }
-            if (hop_le && u.Scheme != Uri.UriSchemeHttp && u.Scheme != Uri.UriSchemeHttps
+            if (hopLe && u.Scheme != Uri.UriSchemeHttp && u.Scheme != Uri.UriSchemeHttps
                 && u.Scheme != "blob" && u.Scheme != "about")
             {
                 e.Handled = true;
@@ -267,16 +267,16 @@ class CuaSo : Form
     {
         try
         {
-            var chu = File.ReadAllText(tepViTri).Split(',');
-            var khung = new Rectangle(int.Parse(chu[0]), int.Parse(chu[1]), int.Parse(chu[2]), int.Parse(chu[3]));
-            bool nam_tren_man = false;
-            foreach (var man in Screen.AllScreens) if (man.WorkingArea.IntersectsWith(khung)) nam_tren_man = true;
-            if (nam_tren_man && khung.Width >= MinimumSize.Width && khung.Height >= MinimumSize.Height)
+            var phan = File.ReadAllText(tepViTri).Split(',');
+            var khung = new Rectangle(int.Parse(phan[0]), int.Parse(phan[1]), int.Parse(phan[2]), int.Parse(phan[3]));
+            bool namTrenMan = false;
+            foreach (var man in Screen.AllScreens) if (man.WorkingArea.IntersectsWith(khung)) namTrenMan = true;
+            if (namTrenMan && khung.Width >= MinimumSize.Width && khung.Height >= MinimumSize.Height)
             {
                 StartPosition = FormStartPosition.Manual;
                 Bounds = khung;
             }
-            if (chu[4] == "1") WindowState = FormWindowState.Maximized;
+            if (phan[4] == "1") WindowState = FormWindowState.Maximized;
         }
         catch (Exception) { WindowState = FormWindowState.Maximized; }
     }
