@@ -125,12 +125,10 @@ class CuaSo : Form
         {
             if (UngDung.MoiTruong == null)
             {
-                var tham_so = new CoreWebView2EnvironmentOptions(null, null, null, false);
-                tham_so.Language = "vi-VN";
                 var thuMucDuLieu = Path.Combine(UngDung.ThuMuc, "du-lieu");
                 Directory.CreateDirectory(thuMucDuLieu);
                 UngDung.MoiTruong = await CoreWebView2Environment.CreateAsync(null,
-                    thuMucDuLieu, tham_so);
+                    thuMucDuLieu, new CoreWebView2EnvironmentOptions { Language = "vi-VN" });
             }
             await web.EnsureCoreWebView2Async(UngDung.MoiTruong);
         }
